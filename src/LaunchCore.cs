@@ -23,7 +23,7 @@ public sealed class MinecraftStatusMonitor
     private string? address;
     private string? name;
     public MinecraftStatusMonitor(Func<ReleaseTheme> target, Func<ReleaseTheme, CancellationToken, Task<GameServerStatus>>? probe = null)
-    { this.target = target; this.probe = probe ?? ((theme, token) => MinecraftStatus.QueryAsync(theme, token, socketTimeout: 2500)); }
+    { this.target = target; this.probe = probe ?? ((theme, token) => MinecraftStatus.QueryAsync(theme, token, timeoutMs: 2500)); }
     public async Task<GameServerStatus?> GetAsync(CancellationToken token)
     {
         // Only one caller probes at a time, so a caller waiting behind a probe usually finds the

@@ -72,8 +72,6 @@ public sealed class WindowShell:IDisposable {
     private string logoPath;
     private ReleaseTheme appliedTheme;
 
-    [DllImport("user32.dll")]
-    private static extern bool DestroyIcon(IntPtr handle);
     /// <summary>
     /// Returns null when no element has that name or it is of another type, so a renamed XAML
     /// element fails with a NullReferenceException where it is used.
@@ -379,16 +377,6 @@ public sealed class WindowShell:IDisposable {
         box.Text=string.Join(Environment.NewLine,controller.Log.Snapshot());
         box.ScrollToEnd();
     }
-    private static ImageSource MakeLogo() {
-        // A 32-unit square with a hexagon and inner lines, drawn as a vector image.
-        var drawing=new GeometryDrawing(Color("#72CCFF"),new System.Windows.Media.Pen(Color("#252C4F"),2),Geometry.Parse("M 0,0 L 32,0 32,32 0,32 Z M 6,10 L 16,4 26,10 26,22 16,28 6,22 Z M 6,10 L 16,16 26,10 M 16,16 L 16,28"));
-        return new DrawingImage(drawing);
-    }
-    /// <summary>
-    /// Icon.FromHandle does not take ownership of the handle, so the icon is cloned before
-    /// DestroyIcon frees the handle from GetHicon.
-    /// </summary>
-    private static Icon MakeTrayIcon() { using var bitmap=new Bitmap(32,32); using (var graph=Graphics.FromImage(bitmap)) { graph.Clear(System.Drawing.Color.FromArgb(185,235,135)); using var pen=new Pen(System.Drawing.Color.FromArgb(23,39,22),2); graph.DrawPolygon(pen,new Point[]{new Point(7,11),new Point(16,6),new Point(25,11),new Point(25,22),new Point(16,27),new Point(7,22)}); graph.DrawLines(pen,new Point[]{new Point(7,11),new Point(16,16),new Point(25,11)}); graph.DrawLine(pen,16,16,16,27); } IntPtr handle=bitmap.GetHicon(); try { return (Icon)Icon.FromHandle(handle).Clone(); } finally { DestroyIcon(handle); } }
     /// <summary>
     /// Unknown page names are ignored.
     /// </summary>
