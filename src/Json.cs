@@ -10,7 +10,11 @@ public static class Json {
  public static T Read<T>(string text) { return serializer.Deserialize<T>(text); }
  public static string Write(object value) { return serializer.Serialize(value); }
  public static Dictionary<string, object> Object(string text) { var map = serializer.DeserializeObject(text) as Dictionary<string, object>; if (map == null) throw new FormatException("JSON nesnesi bekleniyordu."); return map; }
- public static string Str(Dictionary<string, object> map, string key, string fallback) { object v; return map != null && map.TryGetValue(key, out v) && v is string s ? s : fallback; }
+ /// <summary>
+ /// A number is read as its invariant text, so an id the manifest gives as a number (CurseForge's
+ /// projectId) still builds its URL; any other type gives the fallback.
+ /// </summary>
+ public static string Str(Dictionary<string, object> map, string key, string fallback) { object v; if (map == null || !map.TryGetValue(key, out v)) return fallback; return v is string s ? s : v is int || v is long || v is decimal || v is double ? Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) : fallback; }
  /// <summary>
  /// Whole numbers only: 3 and 3.0 give 3, while 3.5, "3" or a missing key give the fallback.
  /// </summary>
