@@ -18,7 +18,7 @@ public sealed class StandInBroker : IMicrosoftBroker {
     public bool Knows(string accountId) { lock (accounts) return accounts.Contains(accountId); }
     public Task<BrokerGrant> AcquireAsync(string clientId, string accountId, bool interactive, IntPtr window, CancellationToken token) {
         token.ThrowIfCancellationRequested();
-        string id = "broker-" + network.Player.Subject;
+        const string id = "stand-in-account";
         lock (accounts) {
             if (interactive) { LastWindow = window; accounts.Add(id); }
             else if (accountId != id || !accounts.Contains(id)) throw new AccountRequired();

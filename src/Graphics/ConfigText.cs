@@ -56,7 +56,7 @@ public static class ConfigText {
       var ch=Value(depth+1);ch.Key=key;ch.KeyStart=k;n.Children.Add(ch);White();if(pos>=text.Length)throw new FormatException("JSON kapanmamis.");if(text[pos]==close){pos++;break;}if(text[pos++]!=',')throw new FormatException("JSON virgul eksik.");White();
       // A comma directly before the closing bracket is accepted only in relaxed mode.
       if(pos<text.Length&&text[pos]==close){if(!relaxed)throw new FormatException("JSON sonunda fazla virgul.");pos++;break;}
-    }while(true);return n;}
+    }while(true);n.End=pos;return n;}
    // A bare token runs until whitespace, a separator or, when relaxed, a slash that may start a
    // comment. "01" fails the strict pattern but passes the relaxed one, as do "0x1F" and ".5".
    if(c=='"'||(relaxed&&c=='\'')){Quoted();}else{int s=pos;while(pos<text.Length&&!char.IsWhiteSpace(text[pos])&&",]}".IndexOf(text[pos])<0&&(!relaxed||text[pos]!='/'))pos++;string raw=text.Substring(s,pos-s);if(!Regex.IsMatch(raw,@"^(true|false|null|-?(0|[1-9][0-9]*)(\.[0-9]+)?([eE][+-]?[0-9]+)?)$")&&!(relaxed&&Regex.IsMatch(raw,@"^([+-]?(Infinity|NaN|0[xX][0-9a-fA-F]+)|[+-]?([0-9]+\.?[0-9]*|\.[0-9]+)([eE][+-]?[0-9]+)?)$")))throw new FormatException("JSON sayisal/sabit degeri gecersiz.");}

@@ -41,7 +41,7 @@ public class Jobs {
             Assert.Equal("Hesap bu cihazdan kaldırıldı.", h.Controller.Message);
             Assert.Equal("Hesabını bağla", h.Controller.AccountName);
             Assert.False(File.Exists(h.Store.CredentialPath));
-            Assert.False(h.Broker.Knows("broker-ms-subject-1"));
+            Assert.False(h.Broker.Knows("stand-in-account"));
         }
     }
 
