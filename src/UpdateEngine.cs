@@ -93,6 +93,7 @@ public sealed class UpdateEngine {
    Atomic.Write(StatePath, Json.Write(new InstalledState { Payload = pack.Payload, TransactionId = journal.Id }));
    Save(journal, "committed");
    if (File.Exists(PendingPath)) File.Delete(PendingPath);
+   if (Directory.Exists(Meta("staging"))) Directory.Delete(Meta("staging"), true);
    log.Write("Paket " + pack.Version + " uygulandı · " + journal.Operations.Count + " dosya değişti.");
    return true;
   }
