@@ -16,7 +16,7 @@ public sealed class UpdateEngine {
  string StatePath { get { return Meta("installed.json"); } }
  string JournalPath { get { return Meta("journal.json"); } }
  string PendingPath { get { return Meta("pending.json"); } }
- string Staged(PackFile file) { return Meta("staging/" + file.Sha256); }
+ string Staged(string sha256) { return Meta("staging/" + sha256); }
  string ThemeCache(PackFile file) { return Meta("theme/" + file.Sha256 + ".png"); }
  /// <summary>
  /// Null when nothing is installed; a damaged record throws.
@@ -56,7 +56,7 @@ public sealed class UpdateEngine {
   if (plan.Conflicts.Count > 0) throw new UserError("Paket dosyasının yerinde bir klasör veya dosya var: " + plan.Conflicts[0]);
   for (int i = 0; i < plan.Downloads.Count; i++) {
    PackFile file = plan.Downloads[i];
-   await web.DownloadAsync(await sources.ResolveAsync(file, token).ConfigureAwait(false), Staged(file), file.Size, "SHA256", file.Sha256, null, token).ConfigureAwait(false);
+   await web.DownloadAsync(await sources.ResolveAsync(file, token).ConfigureAwait(false), Staged(file.Sha256), file.Size, "SHA256", file.Sha256, null, token).ConfigureAwait(false);
    progress("Paket dosyaları indiriliyor · " + (i + 1) + " / " + plan.Downloads.Count, (i + 1.0) / plan.Downloads.Count);
   }
   Atomic.Write(PendingPath, pack.Payload);
@@ -77,7 +77,7 @@ public sealed class UpdateEngine {
    if (lease == null) return false;
    UpdatePlan plan = Plan(pack);
    if (plan.Conflicts.Count > 0) throw new UserError("Paket dosyasının yerinde bir klasör veya dosya var: " + plan.Conflicts[0]);
-   foreach (PackFile file in plan.Downloads) if (!File.Exists(Staged(file)) || Atomic.Hash(Staged(file), "SHA256") != file.Sha256) throw new UserError("Hazırlanan güncelleme eksik. Güncellemeleri yeniden kontrol et.");
+   foreach (PackFile file in plan.Downloads) if (!File.Exists(Staged(file.Sha256)) || Atomic.Hash(Staged(file.Sha256), "SHA256") != file.Sha256) throw new UserError("Hazırlanan güncelleme eksik. Güncellemeleri yeniden kontrol et.");
    var journal = new UpdateJournal { Id = Guid.NewGuid().ToString("N"), PreviousState = File.Exists(StatePath) ? File.ReadAllText(StatePath) : null, Operations = new List<UpdateOperation>() };
    foreach (PackFile file in plan.Downloads) { string target = SafePath.Managed(Guard.Root, file.Path); bool existed = File.Exists(target); journal.Operations.Add(new UpdateOperation { Path = file.Path, Existed = existed, OldHash = existed ? Atomic.Hash(target, "SHA256") : null, NewHash = file.Sha256 }); }
    foreach (PackFile file in plan.Removals) journal.Operations.Add(new UpdateOperation { Path = file.Path, Existed = true, OldHash = Atomic.Hash(SafePath.Managed(Guard.Root, file.Path), "SHA256") });
@@ -88,7 +88,7 @@ public sealed class UpdateEngine {
    foreach (UpdateOperation operation in journal.Operations) {
     string target = SafePath.Managed(Guard.Root, operation.Path);
     if (operation.NewHash == null) { File.Delete(target); continue; }
-    Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Copy(Meta("staging/" + operation.NewHash), target, true);
+    Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Copy(Staged(operation.NewHash), target, true);
    }
    Atomic.Write(StatePath, Json.Write(new InstalledState { Payload = pack.Payload, TransactionId = journal.Id }));
    Save(journal, "committed");
