@@ -78,20 +78,24 @@ public sealed class UpdateEngine {
    UpdatePlan plan = Plan(pack);
    if (plan.Conflicts.Count > 0) throw new UserError("Paket dosyasının yerinde bir klasör veya dosya var: " + plan.Conflicts[0]);
    foreach (PackFile file in plan.Downloads) if (!File.Exists(Staged(file.Sha256)) || Atomic.Hash(Staged(file.Sha256), "SHA256") != file.Sha256) throw new UserError("Hazırlanan güncelleme eksik. Güncellemeleri yeniden kontrol et.");
-   var journal = new UpdateJournal { Id = Guid.NewGuid().ToString("N"), PreviousState = File.Exists(StatePath) ? File.ReadAllText(StatePath) : null, Operations = new List<UpdateOperation>() };
+   string previous = File.Exists(StatePath) ? File.ReadAllText(StatePath) : null;
+   // The release already installed only has its damaged files put right; the last update's journal and copies stay the rollback point.
+   bool same = previous != null && Json.Read<InstalledState>(previous).Payload == pack.Payload;
+   var journal = new UpdateJournal { Id = Guid.NewGuid().ToString("N"), PreviousState = previous, Operations = new List<UpdateOperation>() };
    foreach (PackFile file in plan.Downloads) { string target = SafePath.Managed(Guard.Root, file.Path); bool existed = File.Exists(target); journal.Operations.Add(new UpdateOperation { Path = file.Path, Existed = existed, OldHash = existed ? Atomic.Hash(target, "SHA256") : null, NewHash = file.Sha256 }); }
    foreach (PackFile file in plan.Removals) journal.Operations.Add(new UpdateOperation { Path = file.Path, Existed = true, OldHash = Atomic.Hash(SafePath.Managed(Guard.Root, file.Path), "SHA256") });
-   // Only the newest journal's copies are kept; they are what Rollback returns to.
-   if (Directory.Exists(Meta("backup"))) Directory.Delete(Meta("backup"), true);
-   Save(journal, "prepared");
-   foreach (UpdateOperation operation in journal.Operations.Where(o => o.Existed)) { string copy = Backup(journal, operation); Directory.CreateDirectory(Path.GetDirectoryName(copy)); File.Copy(SafePath.Managed(Guard.Root, operation.Path), copy, true); }
+   if (!same) {
+    // Only the newest journal's copies are kept; they are what Rollback returns to.
+    if (Directory.Exists(Meta("backup"))) Directory.Delete(Meta("backup"), true);
+    Save(journal, "prepared");
+    foreach (UpdateOperation operation in journal.Operations.Where(o => o.Existed)) { string copy = Backup(journal, operation); Directory.CreateDirectory(Path.GetDirectoryName(copy)); File.Copy(SafePath.Managed(Guard.Root, operation.Path), copy, true); }
+   }
    foreach (UpdateOperation operation in journal.Operations) {
     string target = SafePath.Managed(Guard.Root, operation.Path);
     if (operation.NewHash == null) { File.Delete(target); continue; }
     Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Copy(Staged(operation.NewHash), target, true);
    }
-   Atomic.Write(StatePath, Json.Write(new InstalledState { Payload = pack.Payload, TransactionId = journal.Id }));
-   Save(journal, "committed");
+   if (!same) { Atomic.Write(StatePath, Json.Write(new InstalledState { Payload = pack.Payload, TransactionId = journal.Id })); Save(journal, "committed"); }
    if (File.Exists(PendingPath)) File.Delete(PendingPath);
    if (Directory.Exists(Meta("staging"))) Directory.Delete(Meta("staging"), true);
    log.Write("Paket " + pack.Version + " uygulandı · " + journal.Operations.Count + " dosya değişti.");

@@ -93,6 +93,10 @@ public class Jobs {
             await h.SignIn();
             h.Release("1.0.0"); await h.Controller.CheckAsync();
             h.Release("1.1.0", h.Hosted("config/new.toml", "a = 1", "seed")); await h.Controller.CheckAsync();
+            // A later check of the same release repairs its files and keeps the rollback point.
+            File.WriteAllText(h.Game("mods/example.jar"), "damaged"); await h.Controller.CheckAsync();
+            Assert.Equal("mod 1.1.0", File.ReadAllText(h.Game("mods/example.jar")));
+            h.Start(); await h.Controller.InitializeAsync();
             Directory.CreateDirectory(h.Game("saves")); File.WriteAllText(h.Game("saves/world.dat"), "world");
             await h.Controller.RollbackAsync();
             Assert.Equal("Önceki paket geri yüklendi", h.Controller.UpdateStatus);
