@@ -116,12 +116,15 @@ public class Jobs {
             await h.SignIn();
             h.Net.Minecraft(); h.Release("1.0.0");
             var settings = Json.Read<Settings>(Json.Write(h.Controller.Settings)); settings.GraphicsProfile = "low"; settings.Language = "en_us"; h.Controller.SaveSettings(settings);
-            Directory.CreateDirectory(h.Game("")); File.WriteAllText(h.Game("options.txt"), "key_key.jump:key.keyboard.space\nrenderDistance:12\n");
+            Directory.CreateDirectory(h.Game("")); File.WriteAllText(h.Game("options.txt"), "key_key.jump:key.keyboard.space\nrenderDistance:12\nsimulationDistance:12\ngraphicsMode:1\nparticles:0\nmaxFps:120\nao:true\nentityShadows:true\nbiomeBlendRadius:2\nmipmapLevels:4\nentityDistanceScaling:1.0\n");
             await h.Controller.PlayAsync();
             Assert.Equal("İşlem tamamlanamadı. Ayrıntılar kayıtlar bölümünde.", h.Controller.Message);
             Assert.Contains(h.Controller.Log.Snapshot(), line => line.Contains("Minecraft 1.21.1 ve NeoForge 21.1.77 dosyaları hazırlandı."));
             string options = File.ReadAllText(h.Game("options.txt"));
             Assert.Contains("lang:en_us", options); Assert.Contains("renderDistance:6", options); Assert.Contains("key_key.jump:key.keyboard.space", options);
+            // A second launch leaves the file as the first left it.
+            await h.Controller.PlayAsync();
+            Assert.Equal(options, File.ReadAllText(h.Game("options.txt")));
             Assert.Contains("\"profile\":\"low\"", File.ReadAllText(h.Game(".obdedex-graphics/launcher-state.json")));
             Assert.True(File.Exists(h.Game("versions/neoforge-21.1.77/neoforge-21.1.77.json")));
             Assert.True(File.Exists(h.Game("assets/indexes/17.json")));
