@@ -204,5 +204,33 @@ public class Jobs {
             Assert.Same(status, await monitor.GetAsync(CancellationToken.None));
         }
     }
+
+    [Fact] public async Task AccountSetupHelpForTheBrokersRegistrationError() {
+        using (var h = new Harness()) {
+            h.Broker.ProviderError = "WAM_provider_error_2156265475";
+            await h.Controller.SignInAsync();
+            Assert.StartsWith("Windows hesap kaydı doğrulanamadı (0x80860003)", h.Controller.Message);
+            Assert.Contains("ms-appx-web://microsoft.aad.brokerplugin/" + h.Net.ClientId, h.Controller.AccountHelpDetail);
+            h.Broker.ProviderError = "WAM_provider_error_7";
+            await h.Controller.SignInAsync();
+            Assert.StartsWith("Windows Microsoft girişi tamamlanamadı (WAM_provider_error_7)", h.Controller.Message);
+        }
+    }
+
+    [Fact] public void ReleaseThemeRecordReadsBackItsOwnData() {
+        var theme = ReleaseTheme.Read(Json.Object("{\"title\":\"Yaz Sezonu\",\"version\":\"2.0\",\"gameServer\":\"play.obdedex.test:25570\",\"accent\":\"#112233\",\"background\":\"#445566\",\"button\":\"#778899\"}"));
+        var read = ReleaseTheme.Read(Json.Object(Json.Write(theme.Data())));
+        Assert.Equal(new[] { "Yaz Sezonu", "2.0", "play.obdedex.test:25570", "#112233", "#445566", "#778899" }, new[] { read.Title, read.Version, read.GameServer, read.Accent, read.Background, read.Button });
+        Assert.Equal("Tema rengi #RRGGBB biçiminde olmalı.", Assert.Throws<UserError>(() => ReleaseTheme.Read(Json.Object("{\"accent\":\"blue\"}"))).Message);
+    }
+
+    [Fact] public async Task CurseForgeApiCallWithAKey() {
+        using (var h = new Harness()) {
+            const string path = "/v1/mods/1234/files/5678";
+            h.Net.Publish("https://api.curseforge.com" + path, Harness.Bytes("{\"data\":{\"id\":5678,\"fileName\":\"example.jar\"}}"));
+            Assert.Equal("example.jar", Json.Str(Json.Map(await h.Web.CurseAsync(path, null, "test-key", CancellationToken.None), "data"), "fileName", ""));
+            Assert.Equal("CurseForge API anahtarı veya istek yolu eksik.", (await Assert.ThrowsAsync<UserError>(() => h.Web.CurseAsync(path, null, " ", CancellationToken.None))).Message);
+        }
+    }
 }
 }
