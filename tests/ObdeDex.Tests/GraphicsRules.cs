@@ -16,6 +16,7 @@ public class GraphicsRules {
         Assert.Equal("0.5", ConfigText.Get(inserted, "json", "/audio/volume").Raw);
         string removed = ConfigText.Edit(text, "json", "/video/fov", new Setting());
         Assert.False(ConfigText.Get(removed, "json", "/video/fov").Exists); Assert.Equal("2", ConfigText.Get(removed, "json", "/video/gui").Raw);
+        Assert.Equal("{\n \"video\": {\"fov\": 70, \"gui\": 2}\n}", ConfigText.Edit(text, "json", "/name", new Setting()));
         Assert.Throws<FormatException>(() => ConfigText.Get("{\"a\":1,\"a\":2}", "json", "/a"));
         Assert.Throws<FormatException>(() => ConfigText.Get("{\"a\":1,}", "json", "/a"));
     }
