@@ -85,7 +85,7 @@ public sealed class LauncherController : IDisposable {
     /// <summary>
     /// Backing delegate for Changed. It is updated only by compare-and-swap in the accessors below.
     /// </summary>
-    private Action em;
+    private Action changed;
     /// <summary>
     /// Settings are loaded first because the default channel and UpdateEngine depend on them. Each
     /// optional collaborator falls back to the concrete implementation when null.
@@ -121,20 +121,20 @@ public sealed class LauncherController : IDisposable {
     public event Action Changed {
         add {
             Action original;
-            do { original = em; }
-            while (original != Interlocked.CompareExchange(ref em, original + value, original));
+            do { original = changed; }
+            while (original != Interlocked.CompareExchange(ref changed, original + value, original));
         }
         remove {
             Action original;
-            do { original = em; }
-            while (original != Interlocked.CompareExchange(ref em, original - value, original));
+            do { original = changed; }
+            while (original != Interlocked.CompareExchange(ref changed, original - value, original));
         }
     }
     /// <summary>
     /// Copies the delegate to a local first, so an unsubscribe between the null check and the call
     /// cannot leave it null.
     /// </summary>
-    private void Notify() { var handler = em; if (handler != null) handler(); }
+    private void Notify() { var handler = changed; if (handler != null) handler(); }
     /// <summary>
     /// Clamps progress into 0 to 1. For example, 1.3 becomes 1 and -0.2 becomes 0.
     /// </summary>
@@ -411,11 +411,11 @@ public sealed class LauncherController : IDisposable {
         // mismatch is rejected.
         if (Json.Str(channel, "channel", Settings.Channel) != Settings.Channel) throw new UserError("Yanlış yayın kanalı yanıtı.");
         string url = Json.Str(channel, "manifestUrl", "");
-        string signerSha = Json.Str(channel, "manifestSha256", "");
+        string manifestSha256 = Json.Str(channel, "manifestSha256", "");
         var envelope = await web.BytesAsync(url, token).ConfigureAwait(false);
         // The envelope is checked against the hash from the channel response. The channel inside
         // the signed manifest is then compared as well.
-        PackManifest pack = PackManifest.VerifyEnvelope(envelope, Config, signerSha);
+        PackManifest pack = PackManifest.VerifyEnvelope(envelope, Config, manifestSha256);
         if (pack.Channel != Settings.Channel) throw new UserError("Manifest seçilen kanalla eşleşmiyor.");
         TargetTheme = ReleaseTheme.FromPack(pack); UpdateStatus = "İndiriliyor · " + TargetTheme.Title + " · " + DisplayVersion(pack.Version);
         Report(TargetTheme.Title + " · " + DisplayVersion(pack.Version) + " hazırlanıyor…", 0);
@@ -426,7 +426,7 @@ public sealed class LauncherController : IDisposable {
         await Updates.StageAsync(pack, Report, token).ConfigureAwait(false);
         // These are recorded after staging succeeds but before Apply, so a deferred apply still
         // counts as observed by the background poll.
-        LastCheckUtc = DateTime.UtcNow; observedRelease = Settings.Channel + ":" + signerSha;
+        LastCheckUtc = DateTime.UtcNow; observedRelease = Settings.Channel + ":" + manifestSha256;
         Report("Hazırlanan güncelleme uygulanıyor…", 1);
         // Apply returning false means the update stays pending until the game closes.
         if (Updates.Apply(pack)) {
@@ -519,7 +519,7 @@ public sealed class LauncherController : IDisposable {
             if (gameGate == null) throw new UserError("Oyun klasörü kullanımda.");
             // Becomes true only after Start returns, which tells the failure path whether a
             // process may be alive.
-            bool acceptedBySupervisor = false;
+            bool started = false;
             try {
                 PackManifest pack = Updates.CurrentManifest();
                 if (pack == null) throw new UserError("Henüz bir modpack yüklenmedi. Paket bağlantısını tamamla.");
@@ -556,14 +556,14 @@ public sealed class LauncherController : IDisposable {
                 // Java tree but no wait-capable handle for this launcher.
                 Updates.Guard.MarkStarting();
                 try {
-                    process.Start(); acceptedBySupervisor = true;
+                    process.Start(); started = true;
                     Updates.Guard.MarkRunning(process);
                 }
                 catch {
                     // A kill is attempted only if Start succeeded but MarkRunning threw. The guard
                     // is then marked stopped, and the exception reaches the outer catch, which
                     // releases the session resources.
-                    if (acceptedBySupervisor) { try { process.Kill(); process.WaitForExit(5000); } catch { } }
+                    if (started) { try { process.Kill(); process.WaitForExit(5000); } catch { } }
                     Updates.Guard.MarkStopped(); throw;
                 }
                 game = process; process.BeginOutputReadLine(); process.BeginErrorReadLine();

@@ -33,12 +33,12 @@ public sealed class ReleaseTheme {
  /// <summary>
  /// When the presentation data gives no version, the pack's version is used after reformatting.
  /// </summary>
- public static ReleaseTheme FromPack(PackManifest pack) { ReleaseTheme t = Read(Json.Map(Json.Object(pack.Payload), "presentation")); if (t.Version.Length == 0) t.Version = LauncherControllerVersion(pack.Version); return t; }
+ public static ReleaseTheme FromPack(PackManifest pack) { ReleaseTheme t = Read(Json.Map(Json.Object(pack.Payload), "presentation")); if (t.Version.Length == 0) t.Version = DisplayVersion(pack.Version); return t; }
  /// <summary>
  /// A trailing -dev, -alpha or -beta number becomes a middle-dot suffix, so 1.3.0-beta.4 becomes
  /// 1.3.0 · 4. Other versions stay as they are.
  /// </summary>
- static string LauncherControllerVersion(string value) { return Regex.Replace(value ?? "", "-(?:dev|alpha|beta)\\.(\\d+)$", " · $1"); }
+ static string DisplayVersion(string value) { return Regex.Replace(value ?? "", "-(?:dev|alpha|beta)\\.(\\d+)$", " · $1"); }
 }
 public static class GamePreferences {
  /// <summary>
