@@ -24,8 +24,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Image=System.Windows.Controls.Image;
-using Point=System.Drawing.Point;
-using Pen=System.Drawing.Pen;
 
 namespace ObdeDex {
 public sealed class WindowShell:IDisposable {
