@@ -104,7 +104,7 @@ public sealed class LauncherController : IDisposable {
         Updates = new UpdateEngine(Settings.GameDirectory, web, sources, Log);
         Authentication = accountSession ?? new Authentication(web, store, Log, config);
         installer = gamePreparer ?? new MinecraftInstaller(web, new JavaRuntime(store, web, Log), Log, store.Root);
-        Log.Write("ObdeDex Launcher 1.2.0 başlatıldı.");
+        Log.Write("ObdeDex Launcher " + Program.Version + " başlatıldı.");
     }
     public Settings Settings { get; private set; }
     public UpdateEngine Updates { get; private set; }

@@ -270,7 +270,7 @@ namespace ObdeDex
             return new PreparedGame { Java = java, Root = root, VersionId = versionId, MainClass = Json.Str(loader, "mainClass", ""), JvmArguments = jvm, GameArguments = game, Variables = new Dictionary<string, string>
             {
                 { "version_name", versionId }, { "game_directory", root }, { "assets_root", Path.Combine(root, "assets") }, { "assets_index_name", assetId },
-                { "natives_directory", natives }, { "launcher_name", "ObdeDex" }, { "launcher_version", "1.2.0" }, { "classpath", string.Join(Path.PathSeparator.ToString(), classpath) }, { "classpath_separator", Path.PathSeparator.ToString() },
+                { "natives_directory", natives }, { "launcher_name", "ObdeDex" }, { "launcher_version", Program.Version }, { "classpath", string.Join(Path.PathSeparator.ToString(), classpath) }, { "classpath_separator", Path.PathSeparator.ToString() },
                 { "library_directory", libraries }
             } };
         }

@@ -40,10 +40,10 @@ public static async Task<string>ProbeAsync(string executable,string directory,Ca
 /// </summary>
 public async Task<string>EnsureAsync(Settings settings,Action<string,double> progress,CancellationToken token){if(!string.IsNullOrWhiteSpace(settings.JavaPath)){await ProbeAsync(settings.JavaPath,store.Root,token).ConfigureAwait(false);return settings.JavaPath;}
 // Build "25.0.5+8" gives the folder "temurin-25.0.5-8".
-string root=Path.Combine(store.Root,"runtime","temurin-"+Build.Replace('+','-'));string java=SafePath.Inside(root,"jdk-25.0.5+8-jre/bin/java.exe");if(File.Exists(java)){await ProbeAsync(java,store.Root,token).ConfigureAwait(false);return java;}
+string root=Path.Combine(store.Root,"runtime","temurin-"+Build.Replace('+','-'));string java=SafePath.Inside(root,"jdk-"+Build+"-jre/bin/java.exe");if(File.Exists(java)){await ProbeAsync(java,store.Root,token).ConfigureAwait(false);return java;}
 // The progress callback may be null. An unknown total reports 0 instead of dividing by zero.
-string archive=SafePath.Inside(store.Root,"downloads/java-da78d54a2fcdbba1e92d5e3f07dd30236f96297891c4a21a781c3f38f5c0beae.zip");await web.DownloadAsync(ArchiveUrl,archive,ArchiveSize,"SHA256",ArchiveHash,(n,total)=>{if(progress!=null)progress("Java 25 hazırlanıyor",total>0?(double)n/total:0);},token).ConfigureAwait(false);
-Extract(archive,root,false);await ProbeAsync(java,store.Root,token).ConfigureAwait(false);log.Write("Java 25 hazırlandı · Temurin 25.0.5+8");return java;}
+string archive=SafePath.Inside(store.Root,"downloads/java-"+ArchiveHash+".zip");await web.DownloadAsync(ArchiveUrl,archive,ArchiveSize,"SHA256",ArchiveHash,(n,total)=>{if(progress!=null)progress("Java 25 hazırlanıyor",total>0?(double)n/total:0);},token).ConfigureAwait(false);
+Extract(archive,root,false);await ProbeAsync(java,store.Root,token).ConfigureAwait(false);log.Write("Java 25 hazırlandı · Temurin "+Build);return java;}
 /// <summary>
 /// This first pass rejects the whole archive before anything is written if it has over 50000
 /// entries or more than 1 GiB uncompressed. It also rejects any entry whose Unix mode bits mark a

@@ -67,7 +67,7 @@ public sealed class Web : IDisposable {
         // Timeout is infinite because the public methods set their own deadlines through linked
         // CancellationTokenSource objects.
         client=new HttpClient(handler);client.Timeout=System.Threading.Timeout.InfiniteTimeSpan;
-        client.DefaultRequestHeaders.UserAgent.ParseAdd("ObdeDexLauncher/1.2.0");
+        client.DefaultRequestHeaders.UserAgent.ParseAdd("ObdeDexLauncher/"+Program.Version);
     }
     public static Uri Https(string url){
         Uri u;if(!Uri.TryCreate(url,UriKind.Absolute,out u)||u.Scheme!="https"||!string.IsNullOrEmpty(u.UserInfo)||
